@@ -145,8 +145,7 @@ namespace DRAVEVIO.Robotics.Dcl
 				try
 				{
 					// The current URL is saved before GetChildren(url, ...) overwrites it, so the
-					// finally block can restore it. An empty previous URL is not restored and
-					// stays at the tested URL.
+					// finally block can restore it.
 					previousUrl = base.Url;
 					RobObjectInfo[] childrenInfo;
 					GetChildren(url, out childrenInfo);
@@ -163,10 +162,7 @@ namespace DRAVEVIO.Robotics.Dcl
 			}
 			finally
 			{
-				if (previousUrl != String.Empty)
-				{
-					base.Url = previousUrl;
-				}
+				base.Url = previousUrl;
 			}
 			return isValid;
 		}
@@ -521,10 +517,12 @@ namespace DRAVEVIO.Robotics.Dcl
 			try
 			{
 				StringBuilder stringBuilder = new StringBuilder(parentUrl);
-				// Always inserts a "/" between the parent URL and the name, so a parent ending in
-				// "/" yields a double slash. For example, "RAPID" and "T_ROB1" give
-				// "RAPID/T_ROB1".
-				stringBuilder.Append(@"/");
+				// Adds a separator only when one is missing, as GoDown does. For example, "RAPID"
+				// or "RAPID/" and "T_ROB1" give "RAPID/T_ROB1".
+				if ( !parentUrl.EndsWith(@"/") )
+				{
+					stringBuilder.Append(@"/");
+				}
 				stringBuilder.Append(name);
 				_url = stringBuilder.ToString();
 			}
