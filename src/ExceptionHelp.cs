@@ -24,11 +24,12 @@ namespace DRAVEVIO.Robotics.Dcl
 		/// </summary>
 		public static void GenerateException(object source, string method, ReturnCodeRobAPI code, ReturnCodeRobAPI[] skipCodes, string message)
 		{
+			string where = Where(source, method);
 			if (skipCodes == null || Array.IndexOf(skipCodes, code) < 0)
 			{
-				DclConsole.WriteLine("[Dcl] {0} FAILED 0x{1:X}: {2}", Where(source, method), (int)code, message);
+				DclConsole.WriteLine("[Dcl] {0} FAILED 0x{1:X}: {2}", where, (int)code, message);
 			}
-			throw new GeneralException(Where(source, method), message, code, null);
+			throw new GeneralException(where, message, code, null);
 		}
 
 		/// <summary>
