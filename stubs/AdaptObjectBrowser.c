@@ -27,8 +27,9 @@ static Client *clients;
 static int clientCount;
 static char generalError[1024];
 
-static char16_t *Widen(const char *s, size_t n)
+static char16_t *Widen(const char *s)
 {
+	size_t n = strlen(s);
 	char16_t *w = malloc((n + 1) * sizeof(char16_t));
 	for (size_t i = 0; i < n; i++)
 		w[i] = (unsigned char)s[i];
@@ -68,7 +69,7 @@ static int CopyError(const char *error, char16_t **s)
 {
 	if (!error[0])
 		return ERR_NO_ERROR_INFO;
-	*s = Widen(error, strlen(error));
+	*s = Widen(error);
 	return 0;
 }
 
@@ -123,6 +124,13 @@ void Disconnect(int client)
 	c->connected = 0;
 }
 
+void FreeArray(RobObject *p, int n)
+{
+	for (int i = 0; p && i < n; i++)
+		free(p[i].name);
+	free(p);
+}
+
 int GetChildren(int client, const char16_t *parent, RobObject **children, int *n, int *size)
 {
 	*children = NULL;
@@ -145,7 +153,7 @@ int GetChildren(int client, const char16_t *parent, RobObject **children, int *n
 			if (strchr(name, '/'))
 				continue;
 			*children = realloc(*children, (*n + 1) * sizeof(RobObject));
-			(*children)[*n].name = Widen(name, strlen(name));
+			(*children)[*n].name = Widen(name);
 			(*children)[*n].type = c->nodes[i].type;
 			(*n)++;
 		}
@@ -153,18 +161,14 @@ int GetChildren(int client, const char16_t *parent, RobObject **children, int *n
 	if (!found)
 	{
 		snprintf(c->error, sizeof c->error, "no object at the URL '%s'", url);
+		FreeArray(*children, *n);
+		*children = NULL;
+		*n = 0;
 		free(url);
 		return ERR_NO_OBJECT;
 	}
 	free(url);
 	return 0;
-}
-
-void FreeArray(RobObject *p, int n)
-{
-	for (int i = 0; p && i < n; i++)
-		free(p[i].name);
-	free(p);
 }
 
 void FreeString(char16_t *s)
