@@ -414,7 +414,7 @@ namespace DRAVEVIO.Robotics.Dcl
 			string message = String.Format("RobAPI return code: {0}", hRes.ToString());
 			try
 			{
-				IntPtr pErrMsg = new IntPtr(0);
+				IntPtr pErrMsg = IntPtr.Zero;
 				if (GetLastErrorInfo(client, ref pErrMsg) >= 0)
 				{
 					// The native string is copied into managed memory before FreeString releases
@@ -434,7 +434,7 @@ namespace DRAVEVIO.Robotics.Dcl
 			string message = String.Format("RobAPI return code: {0}", hRes.ToString());
 			try
 			{
-				IntPtr pErrMsg = new IntPtr(0);
+				IntPtr pErrMsg = IntPtr.Zero;
 				if (GetLastErrorInfoGeneral(ref pErrMsg) >= 0)
 				{
 					message = Marshal.PtrToStringUni(pErrMsg);
@@ -470,7 +470,7 @@ namespace DRAVEVIO.Robotics.Dcl
 			// our own with a dummy parameter
 			public RobObjectInternal(int dummy)
 			{
-				bstrPtr = new IntPtr(0);
+				bstrPtr = IntPtr.Zero;
 				intType = 0;
 			}
 		}
