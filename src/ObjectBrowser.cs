@@ -390,13 +390,13 @@ namespace DRAVEVIO.Robotics.Dcl
 			{
 				int index = 0;
 				RobObjectInfoType typeEnum = RobObjectInfoType.NotDefined;
-				while ((int)typeEnum < (int)RobObjectInfoType.NoOfTypes)
+				while (typeEnum < RobObjectInfoType.NoOfTypes)
 				{
 					if (index == type)
 					{
 						return typeEnum;
 					}
-					typeEnum = (RobObjectInfoType)((int)typeEnum + 1);
+					++typeEnum;
 					++index;
 				}
 			}
