@@ -66,8 +66,7 @@ namespace DRAVEVIO.Robotics.Dcl
 			if (hr < 0)
 			{
 				DclConsole.WriteLine("[Dcl.ObjectBrowser] AdtConnect FAILED 0x{0:X}" ,hr);
-				ReturnCodeRobAPI[] skipCodes = null;
-				ExceptionHelp.GenerateException(this, "ObjectBrowser", (ReturnCodeRobAPI)hr, skipCodes, GetLastErrorGeneral(hr));
+				ExceptionHelp.GenerateException(this, "ObjectBrowser", (ReturnCodeRobAPI)hr, null, GetLastErrorGeneral(hr));
 			}
 		}
 
@@ -278,7 +277,7 @@ namespace DRAVEVIO.Robotics.Dcl
 						robObjetctsInfo = new RobObjectInfo[total];
 						try
 						{
-							if (hr >= 0 && sourceReference != IntPtr.Zero)
+							if (sourceReference != IntPtr.Zero)
 							{
 								// the returned pointer refers to total consecutive instances of the native structure
 								for (int i = 0; i < total; i++)
@@ -291,8 +290,7 @@ namespace DRAVEVIO.Robotics.Dcl
 									typeEnum = ParseObjectInfoType(rObj.intType);
 									robObjetctsInfo[i] = new RobObjectInfo(bstr, typeEnum, Url);
 									// make the pointer point to the next element within the array
-									long sum = sourceReference.ToInt64() + size;
-									sourceReference = new IntPtr(sum);
+									sourceReference = new IntPtr(sourceReference.ToInt64() + size);
 								}
 							}
 						}
