@@ -197,14 +197,14 @@ namespace DRAVEVIO.Robotics.Dcl
 		/// from Object instance.
 		/// </summary>
 		/// <param name="parent">Parent URL.</param>
-		/// <param name="robObjetctsInfo">Array of children.</param>
-		public void GetChildren(string parent, out RobObjectInfo[] robObjetctsInfo)
+		/// <param name="robObjectsInfo">Array of children.</param>
+		public void GetChildren(string parent, out RobObjectInfo[] robObjectsInfo)
 		{
-			robObjetctsInfo = null;
+			robObjectsInfo = null;
 			try
 			{
 				Url = parent;
-				GetChildren(out robObjetctsInfo);
+				GetChildren(out robObjectsInfo);
 			}
 			catch ( GeneralException ge )
 			{
@@ -249,11 +249,11 @@ namespace DRAVEVIO.Robotics.Dcl
 		/// Rather use the Url property and set it to the parent domain you want to browse. The returned
 		/// array of RobObjectInfo will then contain Info about the child domains.
 		/// </summary>
-		/// <param name="robObjetctsInfo">Array of children objects.</param>
-		public void GetChildren(out RobObjectInfo [] robObjetctsInfo)
+		/// <param name="robObjectsInfo">Array of children objects.</param>
+		public void GetChildren(out RobObjectInfo [] robObjectsInfo)
 		{
 			int hr = 0;
-			robObjetctsInfo = null;
+			robObjectsInfo = null;
 			IntPtr sourceReference;
 			int total;
 			int size;
@@ -274,7 +274,7 @@ namespace DRAVEVIO.Robotics.Dcl
 						IntPtr currentReference = sourceReference;
 						// A success with a null pointer leaves an array of total default entries,
 						// with null names and NotDefined types, rather than returning null.
-						robObjetctsInfo = new RobObjectInfo[total];
+						robObjectsInfo = new RobObjectInfo[total];
 						try
 						{
 							if (sourceReference != IntPtr.Zero)
@@ -288,7 +288,7 @@ namespace DRAVEVIO.Robotics.Dcl
 									rObj = (RobObjectInternal)Marshal.PtrToStructure(sourceReference, typeof(RobObjectInternal));
 									bstr = Marshal.PtrToStringUni(rObj.bstrPtr);
 									typeEnum = ParseObjectInfoType(rObj.intType);
-									robObjetctsInfo[i] = new RobObjectInfo(bstr, typeEnum, Url);
+									robObjectsInfo[i] = new RobObjectInfo(bstr, typeEnum, Url);
 									// make the pointer point to the next element within the array
 									sourceReference = new IntPtr(sourceReference.ToInt64() + size);
 								}
